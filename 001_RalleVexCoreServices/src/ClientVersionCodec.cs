@@ -123,7 +123,7 @@ public static class ClientVersionCodec
 
     public static int ParseVersionString(string versionText)
     {
-        if (!decimal.TryParse(versionText, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal invariant)
+        if (!decimal.TryParse(versionText.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out decimal invariant)
             && !decimal.TryParse(versionText, NumberStyles.Number, CultureInfo.CurrentCulture, out invariant))
         {
             throw new FormatException($"Ungueltige Versionsnummer: {versionText}");

@@ -64,7 +64,7 @@ public sealed class FtpSyncService
         string ftpHost,
         IReadOnlyList<FileSyncTask> files,
         int maxParallelDownloads,
-        IProgress<SyncProgressReport> progress,
+        IProgress<SyncProgressReport>? progress,
         SyncSessionControl? session = null,
         CancellationToken cancellationToken = default)
     {

@@ -508,7 +508,7 @@ public sealed partial class ManifestService
     /// Returns the combined path only when its full form stays inside the root. For example, "../x"
     /// throws. The comparison ignores case.
     /// </summary>
-    private static string CombineWithinRoot(string rootPath, string relativePath)
+    internal static string CombineWithinRoot(string rootPath, string relativePath)
     {
         var combined = Path.Combine(rootPath, relativePath.Replace('/', Path.DirectorySeparatorChar));
         var fullRoot = Path.GetFullPath(string.IsNullOrEmpty(rootPath) ? "." : rootPath);
