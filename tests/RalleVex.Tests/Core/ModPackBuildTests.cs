@@ -73,7 +73,11 @@ public class ModPackBuildTests
         ModTree.Write(tree.ServerMod, "mod.cpp", 99, 100);
         var session = new BuildSessionControl();
         // The first PBO's hash report stops the build: that PBO finishes, no other one starts.
-        var stopOnHash = new StopOnPhase("Hash", session);
+        var stopOnHash = new InlineProgress<BuildProgressReport>(report =>
+        {
+            if (report.Phase == "Hash")
+                session.RequestStop();
+        });
 
         var paused = await _service.BuildModPackAsync(tree.ChannelRoot, ModTree.Mod, "LIVE", stopOnHash, default, session);
 
@@ -86,14 +90,5 @@ public class ModPackBuildTests
         Assert.Equal(paused.Manifest.Files.Count, resumed.PboZipsReused);
         Assert.Equal(12, resumed.PboZipsCreated + resumed.PboZipsReused);
         Assert.Equal(13, resumed.TotalFiles);
-    }
-
-    private sealed class StopOnPhase(string phase, BuildSessionControl session) : IProgress<BuildProgressReport>
-    {
-        public void Report(BuildProgressReport value)
-        {
-            if (value.Phase == phase)
-                session.RequestStop();
-        }
     }
 }

@@ -40,3 +40,9 @@ internal sealed class ModTree : IDisposable
 
     public void Dispose() => Directory.Delete(Root, true);
 }
+
+/// <summary>Hands each report on at once, on the reporting thread (Progress&lt;T&gt; posts it later).</summary>
+internal sealed class InlineProgress<T>(Action<T> onReport) : IProgress<T>
+{
+    public void Report(T value) => onReport(value);
+}
