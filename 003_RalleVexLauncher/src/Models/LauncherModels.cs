@@ -3,6 +3,13 @@ using System.Collections.Generic;
 
 namespace RalleVex.Launcher.Models;
 
+public enum LauncherChannel
+{
+    Live,
+    Dev,
+    Vanilla
+}
+
 public sealed class LauncherSettings
 {
     public string Arma3ExePath { get; set; } = string.Empty;

@@ -1,6 +1,18 @@
 using System;
+using System.Text.Json.Serialization;
 
 namespace RalleVex.Launcher.Models;
+
+/// <summary>
+/// Sent to the API in lower case ("upload", "youtube", "medal"); read back by name or number.
+/// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum SupportVideoSourceType
+{
+    Upload,
+    YouTube,
+    Medal
+}
 
 public sealed class LauncherSupportVideo
 {

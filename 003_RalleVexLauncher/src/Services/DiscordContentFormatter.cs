@@ -229,8 +229,8 @@ public static class DiscordContentFormatter
         // Unknown segment kinds render as plain text instead of failing.
         return segment.Kind switch
         {
-            PreparedInlineKind.Bold => new Run(segment.Text) { FontWeight = FontWeights.Bold },
-            PreparedInlineKind.Italic => new Run(segment.Text) { FontStyle = FontStyles.Italic },
+            PreparedInlineKind.Strong => new Run(segment.Text) { FontWeight = FontWeights.Bold },
+            PreparedInlineKind.Emphasis => new Run(segment.Text) { FontStyle = FontStyles.Italic },
             PreparedInlineKind.Underline => new Run(segment.Text) { TextDecorations = TextDecorations.Underline },
             PreparedInlineKind.Strikethrough => new Run(segment.Text) { TextDecorations = TextDecorations.Strikethrough },
             PreparedInlineKind.Code => new Run(segment.Text)
@@ -245,12 +245,11 @@ public static class DiscordContentFormatter
 
     private static Hyperlink CreateHyperlink(string label, string url, ChannelPalette palette)
     {
-        // The Uri constructor throws on relative or malformed text, so every caller must pass an
-        // absolute URL; a Link segment with no Url falls back to its label text, which then has to
-        // be absolute itself.
+        // A relative or malformed URL (also a Link segment's label, used when it has no Url) gives
+        // a link without a target, which opens nothing instead of throwing.
         var hyperlink = new Hyperlink(new Run(label))
         {
-            NavigateUri = new Uri(url, UriKind.Absolute),
+            NavigateUri = Uri.TryCreate(url, UriKind.Absolute, out var uri) ? uri : null,
             Foreground = new SolidColorBrush(palette.Accent),
             TextDecorations = null
         };
@@ -312,24 +311,3 @@ public static class DiscordContentFormatter
         }
     }
 }
-
-public sealed record PreparedEmbedField(
-    string Name,
-    PreparedMarkdownBlock Value,
-    bool Inline);
-
-public sealed record PreparedEmbedContent(
-    string? Title,
-    PreparedMarkdownBlock Description,
-    int? Color,
-    IReadOnlyList<PreparedEmbedField> Fields,
-    string? ImageUrl,
-    string? ThumbnailUrl);
-
-public sealed record PreparedDiscordDetail(
-    string PublishedLabel,
-    string ListTitle,
-    string? MessageUrl,
-    PreparedMarkdownBlock Content,
-    IReadOnlyList<PreparedEmbedContent> Embeds,
-    IReadOnlyList<DiscordAttachmentContent> Attachments);

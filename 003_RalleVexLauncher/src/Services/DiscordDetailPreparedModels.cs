@@ -22,17 +22,17 @@ public enum PreparedInlineKind
 /// own.
 /// </summary>
 public sealed record PreparedDiscordDetail(
-    string? Published,
-    string Title,
+    string PublishedLabel,
+    string ListTitle,
     string? MessageUrl,
     PreparedMarkdownBlock Content,
     IReadOnlyList<PreparedEmbedContent> Embeds,
-    IReadOnlyList<DiscordAttachmentInfo> Attachments);
+    IReadOnlyList<DiscordAttachmentContent> Attachments);
 
 public sealed record PreparedEmbedContent(
     string? Title,
     PreparedMarkdownBlock Description,
-    string Color,
+    int? Color,
     IReadOnlyList<PreparedEmbedField> Fields,
     string? ImageUrl,
     string? ThumbnailUrl);

@@ -22,8 +22,9 @@ public sealed class LiveOnlinePlayersService
             return Array.Empty<LiveOnlinePlayer>();
         }
 
-        // One group per Steam ID, so a player with several characters online appears once.
-        var grouped = rows.GroupBy(row => row.SteamId64, StringComparer.Ordinal).ToList();
+        // One group per normalised Steam ID, so a player with several characters online appears
+        // once and the group key matches the normalised summary keys below.
+        var grouped = rows.GroupBy(row => SteamIdNormalizer.NormalizeSteamId64(row.SteamId64) ?? row.SteamId64, StringComparer.Ordinal).ToList();
         var steamIds = grouped
             .Select(group => group.Key)
             .Where(id => !string.IsNullOrWhiteSpace(id))
@@ -32,8 +33,6 @@ public sealed class LiveOnlinePlayersService
         // Blank IDs are excluded from the lookup; their group still appears, using the fallback
         // name.
         var summaries = await _steamAuthService.GetPlayerSummariesAsync(steamIds, cancellationToken);
-        // Keys are normalised, but the lookup below uses the raw group key, so the two only match
-        // when the database ID is already in normalised form.
         var summaryById = summaries.ToDictionary(
             summary => SteamIdNormalizer.NormalizeSteamId64(summary.SteamId64) ?? summary.SteamId64,
             summary => summary,

@@ -3,8 +3,6 @@ using System.Collections.Specialized;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using System.IO;
-using System.Windows.Media.Imaging;
 
 namespace RalleVex.Launcher.Services;
 
@@ -23,6 +21,15 @@ public sealed class SteamAuthService
         Timeout = TimeSpan.FromSeconds(8)
     };
     private readonly LauncherApiClient _api = new(null);
+
+    /// <summary>
+    /// Steam's OpenID endpoint; the environment variable RALLEVEX_STEAM_OPENID_URL points it at
+    /// another server, such as the stand-in in stubs/LauncherApi.
+    /// </summary>
+    private static string OpenIdEndpoint =>
+        Environment.GetEnvironmentVariable("RALLEVEX_STEAM_OPENID_URL") is { Length: > 0 } url
+            ? url
+            : "https://steamcommunity.com/openid/login";
 
     public SteamAuthService(SecretsService secretsService)
     {
@@ -43,7 +50,7 @@ public sealed class SteamAuthService
             ["openid.claimed_id"] = "http://specs.openid.net/auth/2.0/identifier_select"
         });
 
-        return "https://steamcommunity.com/openid/login?" + query;
+        return OpenIdEndpoint + "?" + query;
     }
 
     /// <summary>
@@ -66,7 +73,7 @@ public sealed class SteamAuthService
         // the mode switched, so that Steam can verify the signed set.
         query["openid.mode"] = "check_authentication";
         using var content = new StringContent(BuildQueryString(query), Encoding.UTF8, "application/x-www-form-urlencoded");
-        using var response = await _httpClient.PostAsync("https://steamcommunity.com/openid/login", content, cancellationToken);
+        using var response = await _httpClient.PostAsync(OpenIdEndpoint, content, cancellationToken);
         var body = await response.Content.ReadAsStringAsync(cancellationToken);
         // Steam answers in key:value form, so a substring test on the body is enough to find the
         // verdict.
@@ -181,69 +188,4 @@ public sealed class SteamPlayerSummaryEntry
     public string SteamId64 { get; init; } = string.Empty;
     public string PersonaName { get; init; } = string.Empty;
     public string? AvatarUrl { get; init; }
-}
-
-/// <summary>
-/// Avatar loading is best effort: every failure, including cancellation, yields null.
-/// </summary>
-public static class SteamAvatarHelper
-{
-    // Shared client for avatar downloads. HttpClient is thread-safe and reuses the
-    // underlying connection, so a single static instance avoids per-avatar allocations.
-    private static readonly HttpClient HttpClient = new()
-    {
-        Timeout = TimeSpan.FromSeconds(10)
-    };
-
-    /// <summary>
-    /// Downloads the Steam avatar and decodes it fully into a frozen BitmapImage.
-    /// Returns null on any failure.
-    /// </summary>
-    public static async Task<BitmapImage?> TryLoadAvatarBitmapAsync(string? avatarUrl, CancellationToken cancellationToken = default)
-    {
-        if (string.IsNullOrWhiteSpace(avatarUrl))
-            return null;
-
-        try
-        {
-            using var response = await HttpClient.GetAsync(avatarUrl, cancellationToken);
-            if (!response.IsSuccessStatusCode)
-                return null;
-
-            var bytes = await response.Content.ReadAsByteArrayAsync(cancellationToken).ConfigureAwait(false);
-            if (bytes.Length == 0)
-                return null;
-
-            // Decoding runs off the calling thread. Freezing lets the bitmap be used on the UI
-            // thread.
-            return await Task.Run(() => DecodeFrozenBitmap(bytes), cancellationToken).ConfigureAwait(false);
-        }
-        catch
-        {
-            return null;
-        }
-    }
-
-    private static BitmapImage? DecodeFrozenBitmap(byte[] bytes)
-    {
-        try
-        {
-            using var memoryStream = new MemoryStream(bytes);
-            var image = new BitmapImage();
-            image.BeginInit();
-            image.StreamSource = memoryStream;
-            // OnLoad reads all pixels during EndInit, so the bitmap stays valid after the memory
-            // stream is disposed.
-            image.CacheOption = BitmapCacheOption.OnLoad;
-            image.EndInit();
-            // An unfrozen BitmapImage is bound to the thread that created it and cannot be handed
-            // to the UI.
-            image.Freeze();
-            return image;
-        }
-        catch
-        {
-            return null;
-        }
-    }
 }
