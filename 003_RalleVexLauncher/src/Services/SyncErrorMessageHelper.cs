@@ -16,7 +16,7 @@ public static class SyncErrorMessageHelper
         if (message.Contains("Timed out trying to read data from the socket stream", StringComparison.OrdinalIgnoreCase)
             || message.Contains("timeout", StringComparison.OrdinalIgnoreCase))
         {
-            return "Verbindung zum Sync-Server (sync.server.example) hat zu lange gedauert. " +
+            return "Verbindung zum Sync-Server (sync.gameserver.example) hat zu lange gedauert. " +
                    "Bitte Internetverbindung pruefen und den Vorgang erneut starten.";
         }
 
