@@ -322,8 +322,9 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// The flag makes this method run only once, even if game-start detection fires more than once.
+    /// The window hides at once; the launcher ends when the launch's access and hardware logs are sent.
     /// </summary>
-    private void ExitAfterArmaLaunch()
+    private async void ExitAfterArmaLaunch()
     {
         if (_isExitingAfterArmaLaunch)
             return;
@@ -349,6 +350,9 @@ public partial class MainWindow : Window
         WindowLayoutHelper.SaveLayout(this, _settings);
         _settingsService.Save(_settings);
 
+        Hide();
+        // Each upload ends within its own timeout and swallows its errors.
+        await Task.WhenAll(_pendingLogUploads);
         System.Windows.Application.Current.Shutdown();
     }
 
@@ -483,14 +487,14 @@ public partial class MainWindow : Window
             StopDownloadButton.IsEnabled = true;
     }
 
-    private void ShowSyncProgressView(bool showStopButton)
+    private void ShowSyncProgressView(bool downloadActive = false)
     {
         if (IsVanillaChannel())
             return;
 
-        // _isDownloadActive follows showStopButton. A run without a stop button does not count as
+        // An active download shows the stop button. A run without one (a check) does not count as
         // an active download for stopping or for the lock.
-        _isDownloadActive = showStopButton;
+        _isDownloadActive = downloadActive;
         DownloadWorkspacePanel.Visibility = Visibility.Visible;
         HubTabBar.Visibility = Visibility.Collapsed;
         HubTabContentHost.Visibility = Visibility.Collapsed;
@@ -500,7 +504,7 @@ public partial class MainWindow : Window
         ProgressStatsPanel.Visibility = Visibility.Visible;
         ProgressDetailsPanel.Visibility = Visibility.Visible;
         SyncResultScrollViewer.Visibility = Visibility.Collapsed;
-        SetStopDownloadButtonVisible(showStopButton);
+        SetStopDownloadButtonVisible(downloadActive);
         UpdateModChannelLockState();
     }
 
@@ -548,7 +552,7 @@ public partial class MainWindow : Window
             SetStatusBar("Bitte Mod-Daten prüfen.", StatusBarTone.Attention);
         UpdateModChannelLockState();
         UpdateVanillaModeUi();
-        SetSyncUiEnabled(true, hasPending: false);
+        SetSyncUiEnabled(true);
     }
 
     private void StopDownload_Click(object sender, RoutedEventArgs e)
@@ -593,8 +597,7 @@ public partial class MainWindow : Window
         if (_awaitingDownload && _pendingSync is not null)
         {
             LauncherSessionLog.ButtonClick("SyncOnlyButton", "Download starten");
-            // A download started from this button runs without a stop button.
-            await RunDownloadAsync(showStopButton: false);
+            await RunDownloadAsync(launchAfterSync: false);
             return;
         }
 

@@ -209,10 +209,14 @@ public partial class MainWindow
                 ProgressTitleTextBlock.Text = "Downloads laufen...";
                 LogLauncherAccess(LauncherAccessRemarks.ModDownload(GetLauncherChannel()));
                 var syncProgress = new Progress<SyncProgressReport>(UpdateProgress);
-                // The download result is ignored here: a stopped download still falls through to
-                // the launch below, unlike RunDownloadAsync, which launches only when the result
-                // was not stopped.
-                await _modSyncOrchestrator.DownloadAsync(_settings, _pendingSync, syncProgress, _downloadSession);
+                var result = await _modSyncOrchestrator.DownloadAsync(_settings, _pendingSync, syncProgress, _downloadSession);
+                // As in RunDownloadAsync, the game starts only after a complete download.
+                if (result.WasStopped)
+                {
+                    ResetSyncState();
+                    SetStatusBar(result.StatusMessage, StatusBarTone.Warning);
+                    return;
+                }
             }
 
             SetDownloadWorkspaceVisible(false);
@@ -511,7 +515,7 @@ public partial class MainWindow
 
         // Clamped because CheckedEntries could exceed TotalEntries.
         DownloadProgressBar.Value = Math.Clamp(percent, 0, 100);
-        ProgressPercentTextBlock.Text = $"{percent:0}%";
+        ProgressPercentTextBlock.Text = $"{Math.Clamp(percent, 0, 100):0}%";
         DownloadWorkerPanel.Visibility = Visibility.Collapsed;
         ProgressBytesTextBlock.Text = report.TotalEntries > 0
             ? $"{report.CheckedEntries}/{report.TotalEntries} geprüft"

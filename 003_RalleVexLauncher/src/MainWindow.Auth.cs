@@ -543,15 +543,16 @@ public partial class MainWindow
         // ignored.
         if (_steamUser == null || string.IsNullOrWhiteSpace(remark) || !LocalConsentStore.HasCurrentConsent())
             return;
-        // Fire and forget; LogLauncherAccessAsync swallows its own failures.
-        _ = LogLauncherAccessAsync(_steamUser, remark);
+        // Not awaited; LogLauncherAccessAsync swallows its own failures. ExitAfterArmaLaunch waits
+        // for the uploads still running.
+        _pendingLogUploads.Add(LogLauncherAccessAsync(_steamUser, remark));
     }
 
     private void LogLauncherHardwareOnLaunch()
     {
         if (_steamUser == null || !LocalConsentStore.HasCurrentConsent())
             return;
-        _ = LogLauncherHardwareOnLaunchAsync(_steamUser.SteamId64);
+        _pendingLogUploads.Add(LogLauncherHardwareOnLaunchAsync(_steamUser.SteamId64));
     }
 
     private async Task LogLauncherHardwareOnLaunchAsync(string steamId64)
@@ -560,7 +561,8 @@ public partial class MainWindow
         {
             // Hardware is collected inside the try, so a collection failure is ignored like a
             // failed upload.
-            var hardware = LauncherHardwareCollector.Collect();
+            // WMI can take a while, so it runs off the UI thread.
+            var hardware = await Task.Run(LauncherHardwareCollector.Collect);
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(12));
             await _launcherHardwareLogService.LogHardwareAsync(
                 steamId64,

@@ -320,11 +320,15 @@ public partial class MainWindow : Window
         // Cancels any leftover token before replacing it, so an earlier LoginAsync call cannot
         // keep waiting on a live token.
         _steamLoginCts?.Cancel();
-        _steamLoginCts = new CancellationTokenSource();
+        var loginCts = _steamLoginCts = new CancellationTokenSource();
 
         try
         {
-            var result = await _steamBrowserAuthService.LoginAsync(_steamLoginCts.Token);
+            var result = await _steamBrowserAuthService.LoginAsync(loginCts.Token);
+            // A forced restart replaced this attempt; the new one owns the overlay and the texts.
+            if (loginCts != _steamLoginCts)
+                return;
+
             // A null result means failure or abort without an exception; the user stays signed
             // out.
             if (result is null)
@@ -355,9 +359,10 @@ public partial class MainWindow : Window
         }
         finally
         {
-            // Always resets the running flag and overlay UI, including after cancellation and
-            // errors.
-            FinishSteamBrowserLoginUi();
+            // Resets the running flag and overlay UI, including after cancellation and errors,
+            // unless a forced restart already runs a newer attempt.
+            if (loginCts == _steamLoginCts)
+                FinishSteamBrowserLoginUi();
         }
     }
 

@@ -38,6 +38,12 @@ public sealed class LauncherSettings
     public double? WindowHeight { get; set; }
     public double? WindowLeft { get; set; }
     public double? WindowTop { get; set; }
+    /// <summary>
+    /// Ids the user has read, one list per hub tab with unread badges.
+    /// </summary>
+    public List<string> ReadAnnouncementIds { get; set; } = new();
+    public List<string> ReadNewsIds { get; set; } = new();
+    public List<string> ReadChangelogIds { get; set; } = new();
 
     /// <summary>
     /// Vanilla wins over Dev when both flags are set, so a settings file with both true resolves to

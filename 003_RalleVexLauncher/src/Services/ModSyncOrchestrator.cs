@@ -10,7 +10,7 @@ namespace RalleVex.Launcher.Services;
 /// </summary>
 public sealed class ModSyncOrchestrator
 {
-    private const string ExpectedFtpHost = "sync.gameserver.example";
+    internal const string ExpectedFtpHost = "sync.gameserver.example";
 
     private readonly Arma3Service _arma3Service;
     private readonly ManifestService _manifestService = new();

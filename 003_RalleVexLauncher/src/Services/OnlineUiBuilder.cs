@@ -207,6 +207,7 @@ public static class OnlineUiBuilder
             Height = 58,
             HorizontalAlignment = HorizontalAlignment.Center
         };
+        avatar.ApplyTheme(palette.Accent, palette.SurfaceElevated);
         avatar.SetPlayer(player.DisplayName, player.AvatarUrl);
         stack.Children.Add(avatar);
 

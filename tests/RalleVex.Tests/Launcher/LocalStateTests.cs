@@ -20,11 +20,13 @@ public sealed class LocalStateTests
         settings.ModsDirectory = @"D:\Mods";
         settings.UseSkipIntro = true;
         settings.UseHighPriority = false;
+        settings.ReadNewsIds.Add("news-7");
         service.Save(settings);
 
         var loaded = new SettingsService().Load();
         Assert.Equal(LauncherChannel.Dev, loaded.GetLauncherChannel());
         Assert.Equal((settings.Arma3ExePath, @"D:\Mods", true, false), (loaded.Arma3ExePath, loaded.ModsDirectory, loaded.UseSkipIntro, loaded.UseHighPriority));
+        Assert.Equal(new[] { "news-7" }, loaded.ReadNewsIds);
         Assert.Contains("-skipIntro", loaded.LaunchParameters);
         Assert.DoesNotContain("-high", loaded.LaunchParameters);
 
