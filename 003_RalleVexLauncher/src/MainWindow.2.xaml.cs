@@ -336,14 +336,7 @@ public partial class MainWindow : Window
 
         // Timers and background refreshes are stopped before shutdown so none of them keep
         // touching the window after the layout has been saved.
-        _armaProcessMonitorTimer.Stop();
-        _liveOnlineRefreshTimer.Stop();
-        _steamForceLoginTimer.Stop();
-        _steamLoginCts?.Cancel();
-        _liveOnlineRefreshCts?.Cancel();
-        _announcementsRefreshCts?.Cancel();
-        _newsRefreshCts?.Cancel();
-        _changelogRefreshCts?.Cancel();
+        StopBackgroundWork();
 
         // The layout is written into _settings first, so the following Save persists the window
         // position and size too.

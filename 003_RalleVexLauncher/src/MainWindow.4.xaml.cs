@@ -145,6 +145,18 @@ public partial class MainWindow
 
     private void MainWindow_Closing(object? sender, CancelEventArgs e)
     {
+        StopBackgroundWork();
+        _checkCancellation?.Cancel();
+        _downloadSession?.RequestStop();
+        StopSystemMessageAnimation();
+        ShowStartupLoadingOverlay(false);
+        WindowLayoutHelper.SaveLayout(this, _settings);
+        _settingsService.Save(_settings);
+    }
+
+    /// <summary>Stops the timers and cancels the sign-in and hub refreshes.</summary>
+    private void StopBackgroundWork()
+    {
         _armaProcessMonitorTimer.Stop();
         _liveOnlineRefreshTimer.Stop();
         _steamForceLoginTimer.Stop();
@@ -153,12 +165,6 @@ public partial class MainWindow
         _announcementsRefreshCts?.Cancel();
         _newsRefreshCts?.Cancel();
         _changelogRefreshCts?.Cancel();
-        _checkCancellation?.Cancel();
-        _downloadSession?.RequestStop();
-        StopSystemMessageAnimation();
-        ShowStartupLoadingOverlay(false);
-        WindowLayoutHelper.SaveLayout(this, _settings);
-        _settingsService.Save(_settings);
     }
 
     /// <summary>
