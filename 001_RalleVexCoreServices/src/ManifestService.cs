@@ -122,10 +122,10 @@ public sealed partial class ManifestService
         var activeWorkers = 0;
         var workerLock = new object();
 
-        // Fast pre-pass used only when a previous manifest exists. PBOs whose zip is still valid
-        // are taken over without hashing the PBO, and the queue is rebuilt with only the PBOs that
-        // still need work.
-        if (previousManifest?.Files.Count > 0)
+        // Fast pre-pass used only when a previous manifest exists and the mode is not Sync, which
+        // re-hashes every zip. PBOs whose zip is still valid are taken over without hashing the
+        // PBO, and the queue is rebuilt with only the PBOs that still need work.
+        if (buildMode != ModBuildMode.Sync && previousManifest?.Files.Count > 0)
         {
             var pendingItems = pboQueue.ToArray();
             pboQueue.Clear();

@@ -40,7 +40,9 @@ public partial class MainWindow : Window
         var dialog = new OpenFolderDialog();
         if (dialog.ShowDialog(this) == true)
         {
-            InstallDirectoryBox.Text = dialog.FolderName;
+            // Uninstall deletes the install folder, so the product gets its own folder under the
+            // picked one.
+            InstallDirectoryBox.Text = Path.Combine(dialog.FolderName, InstallerEngine.ProductName);
         }
     }
 
@@ -49,14 +51,26 @@ public partial class MainWindow : Window
         var installDirectory = InstallDirectoryBox.Text.Trim();
         var createDesktopShortcut = DesktopShortcutBox.IsChecked == true;
         var startLauncher = StartLauncherBox.IsChecked == true;
-        await RunAsync("Installation", async (progress, cancellationToken) =>
+        if (!await RunAsync("Installation", (progress, cancellationToken) =>
+                InstallerEngine.InstallAsync(installDirectory, createDesktopShortcut, progress, cancellationToken))
+            || !startLauncher)
         {
-            await InstallerEngine.InstallAsync(installDirectory, createDesktopShortcut, progress, cancellationToken);
-            if (startLauncher)
-            {
-                InstallerEngine.LaunchLauncher(installDirectory);
-            }
-        });
+            return;
+        }
+
+        try
+        {
+            InstallerEngine.LaunchLauncher(installDirectory);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(
+                this,
+                $"Die Installation ist abgeschlossen, RalleVex Hub konnte aber nicht gestartet werden: {ex.Message}",
+                InstallerEngine.ProductName,
+                MessageBoxButton.OK,
+                MessageBoxImage.Warning);
+        }
     }
 
     private async void Repair_Click(object sender, RoutedEventArgs e)

@@ -311,6 +311,8 @@ public partial class MainWindow : Window
         LiveChannelRadio.IsEnabled = !locked;
         DevChannelRadio.IsEnabled = !locked;
         VanillaChannelRadio.IsEnabled = !locked;
+        SettingsButton.IsEnabled = !locked;
+        LogoutSidebarButton.IsEnabled = !locked;
         ModChannelHost.Opacity = locked ? 0.42 : 1;
         ModChannelHost.IsHitTestVisible = !locked;
 

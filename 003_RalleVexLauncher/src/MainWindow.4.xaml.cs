@@ -100,6 +100,7 @@ public partial class MainWindow
         MinHeight = WindowLayoutHelper.DefaultMinHeight;
         _settings = _settingsService.Load();
         WindowLayoutHelper.ApplyLayout(this, _settings);
+        ApplyChannelRadioSelection();
 
         var secrets = new SecretsService();
         _modSyncOrchestrator = new ModSyncOrchestrator(_arma3Service);

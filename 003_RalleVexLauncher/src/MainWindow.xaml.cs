@@ -50,6 +50,7 @@ public partial class MainWindow : Window
         // their own refresh paths.
         if (!signedIn)
         {
+            StopSystemMessageAnimation();
             SystemMessageBanner.Visibility = Visibility.Collapsed;
             ArmaPathWarningPanel.Visibility = Visibility.Collapsed;
         }
@@ -349,6 +350,9 @@ public partial class MainWindow : Window
         }
         catch (OperationCanceledException)
         {
+            if (loginCts != _steamLoginCts)
+                return;
+
             LoginStatusTextBlock.Text = "Steam Anmeldung abgebrochen.";
             LauncherSessionLog.Warn("Steam", "Anmeldung abgebrochen.");
         }

@@ -134,12 +134,12 @@ public sealed class ModSyncOrchestrator
                 cancellationToken);
             completedTasks.AddRange(downloaded);
 
-            // Matches by relative path only, ignoring case; the same path in two mod folders would
-            // be marked done in both.
-            var completedSet = completedTasks.Select(task => task.RelativePath).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            // Matches by local path, ignoring case, so the same relative path in two mod folders
+            // is only marked done where it was downloaded.
+            var completedSet = completedTasks.Select(task => task.LocalPath).ToHashSet(StringComparer.OrdinalIgnoreCase);
             foreach (var (modFolder, localRoot, tasks) in analysis.TasksByMod)
             {
-                var done = tasks.Where(task => completedSet.Contains(task.RelativePath)).ToList();
+                var done = tasks.Where(task => completedSet.Contains(task.LocalPath)).ToList();
                 if (done.Count > 0)
                 {
                     // Downloaded zip packages are processed per mod folder before validation,

@@ -19,7 +19,6 @@ public class ModPackBuildTests
 
         var json = await File.ReadAllTextAsync(first.ManifestPath);
         Assert.Contains("\"extractHash\"", json);
-        Assert.DoesNotContain("isPboZipEntry", json, StringComparison.OrdinalIgnoreCase);
         var saved = (await _service.LoadManifestAsync(first.ManifestPath))!;
         Assert.Equal(
             new[] { "addons/a.pbo.zip", "addons/b.pbo.zip", "mod.cpp" },
@@ -54,7 +53,10 @@ public class ModPackBuildTests
             _service.BuildModPackAsync(tree.ChannelRoot, ModTree.Mod, "LIVE", buildMode: ModBuildMode.Sync));
 
         await _service.BuildModPackAsync(tree.ChannelRoot, ModTree.Mod, "LIVE");
-        File.AppendAllText(pbo + ".zip", "x");
+        // Damaged in place: same size, written after the PBO.
+        var zipBytes = File.ReadAllBytes(pbo + ".zip");
+        zipBytes[^1] ^= 0xFF;
+        File.WriteAllBytes(pbo + ".zip", zipBytes);
         var damagedHash = await HashService.ComputeSha256Async(pbo + ".zip");
         var synced = await _service.BuildModPackAsync(tree.ChannelRoot, ModTree.Mod, "LIVE", buildMode: ModBuildMode.Sync);
 

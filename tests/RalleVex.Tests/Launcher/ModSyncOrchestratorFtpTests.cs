@@ -85,18 +85,24 @@ public sealed class ModSyncOrchestratorFtpTests : IDisposable
     }
 
     [Fact]
-    public async Task StoppedDownloadReportsItAndSkipsValidation()
+    public async Task StopAfterOneOfTwoModsSameNamedZipsExtractsOnlyThatOneAndSkipsValidation()
     {
-        await ServeAsync("LIVE", MainMod, "addons/core.pbo");
-        _settings.IncludeOptionalMod = false;
+        await ServeAsync("LIVE", MainMod, "addons/common.pbo");
+        await ServeAsync("LIVE", OptionalMod, "addons/common.pbo");
+        _settings.MaxParallelDownloads = 1;
         ModTree.Write(Path.Combine(_settings.ModsDirectory, MainMod), "addons/alt.pbo", 7);
         var analysis = await _orchestrator.AnalyzeAsync(_settings, null);
         var session = new SyncSessionControl();
-        session.RequestStop();
+        var stopAfterFirstFile = new InlineProgress<SyncProgressReport>(report =>
+        {
+            if (report.CompletedFiles == 1)
+                session.RequestStop();
+        });
 
-        var result = await _orchestrator.DownloadAsync(_settings, analysis, null, session);
+        var result = await _orchestrator.DownloadAsync(_settings, analysis, stopAfterFirstFile, session);
 
-        Assert.Equal((true, false, 0), (result.WasStopped, result.ValidationPassed, result.FilesDownloaded));
+        Assert.Equal((true, false, 1), (result.WasStopped, result.ValidationPassed, result.FilesDownloaded));
+        Assert.Single(new[] { MainMod, OptionalMod }, mod => File.Exists(Local(mod, "addons/common.pbo")));
         // Validation would have removed the orphan.
         Assert.True(File.Exists(Local(MainMod, "addons/alt.pbo")));
     }
