@@ -561,8 +561,7 @@ public partial class MainWindow
         {
             // Hardware is collected inside the try, so a collection failure is ignored like a
             // failed upload.
-            // WMI can take a while, so it runs off the UI thread.
-            var hardware = await Task.Run(LauncherHardwareCollector.Collect);
+            var hardware = LauncherHardwareCollector.Collect();
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(12));
             await _launcherHardwareLogService.LogHardwareAsync(
                 steamId64,

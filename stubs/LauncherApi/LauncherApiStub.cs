@@ -109,18 +109,6 @@ public static class LauncherApiStub
             }
         });
 
-        api.MapGet("/support-videos/{id:int}", (int id, string steamId) =>
-        {
-            lock (store.SupportVideos)
-            {
-                var video = store.SupportVideos.FirstOrDefault(video =>
-                    video!["id"]!.GetValue<int>() == id && Text(video, "steamId") == steamId);
-                return video is null
-                    ? NotFound("Video nicht gefunden.")
-                    : Results.Ok(new JsonObject { ["video"] = video.DeepClone() });
-            }
-        });
-
         api.MapPost("/support-videos", (JsonObject body) =>
         {
             lock (store.SupportVideos)

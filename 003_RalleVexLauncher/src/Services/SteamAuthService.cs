@@ -24,7 +24,7 @@ public sealed class SteamAuthService
 
     /// <summary>
     /// Steam's OpenID endpoint; the environment variable RALLEVEX_STEAM_OPENID_URL points it at
-    /// another server, such as the stand-in in stubs/LauncherApi.
+    /// another server.
     /// </summary>
     private static string OpenIdEndpoint =>
         Environment.GetEnvironmentVariable("RALLEVEX_STEAM_OPENID_URL") is { Length: > 0 } url

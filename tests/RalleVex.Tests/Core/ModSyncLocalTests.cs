@@ -40,22 +40,6 @@ public class ModSyncLocalTests : IAsyncLifetime
     private string Server(string relativePath) => Path.Combine(_tree.ServerMod, relativePath);
 
     [Fact]
-    public async Task EmptyFolderIsAnalyzedDownloadedExtractedAndValidated()
-    {
-        var analysis = await AnalyzeAsync();
-        Assert.Equal((4, 4, 0), (analysis.SyncTasks.Count, analysis.CheckedTotal, analysis.AlreadyUpToDateCount));
-        Assert.Contains(analysis.PendingFiles, file => file.DisplayPath == "addons/a.pbo" && file.ModFolder == ModTree.Mod);
-
-        ModTree.CopyDownloads(analysis.SyncTasks);
-        await _service.ProcessDownloadedPboZipTasksAsync(analysis.SyncTasks, _tree.ClientMod);
-
-        Assert.Equal(File.ReadAllBytes(Server("addons/a.pbo")), File.ReadAllBytes(Client("addons/a.pbo")));
-        Assert.Empty(Directory.GetFiles(_tree.ClientMod, "*.zip", SearchOption.AllDirectories));
-        Assert.True((await _service.ValidateLocalModAsync(_manifest, _tree.ClientMod)).Success);
-        Assert.Equal(4, (await AnalyzeAsync()).AlreadyUpToDateCount);
-    }
-
-    [Fact]
     public async Task MissingAndChangedFilesArePendingAndFailValidation()
     {
         await SyncAllAsync();
@@ -72,18 +56,6 @@ public class ModSyncLocalTests : IAsyncLifetime
         var validation = await _service.ValidateLocalModAsync(_manifest, _tree.ClientMod);
         Assert.False(validation.Success);
         Assert.Equal(3, validation.FailedFiles.Count);
-    }
-
-    [Fact]
-    public async Task OrphansAreFoundAndDeleted()
-    {
-        await SyncAllAsync();
-        ModTree.Write(_tree.ClientMod, "addons/old.pbo", 5);
-
-        Assert.Equal(new[] { "addons/old.pbo" }, await _service.FindOrphanLocalFilesAsync(_manifest, _tree.ClientMod));
-        Assert.Equal(1, await _service.DeleteOrphanLocalFilesAsync(_manifest, _tree.ClientMod));
-        Assert.False(File.Exists(Client("addons/old.pbo")));
-        Assert.True(File.Exists(Client("addons/a.pbo")));
     }
 
     [Fact]

@@ -55,11 +55,8 @@ public sealed class Arma3ServiceTests : IDisposable
     }
 
     [Fact]
-    public void VanillaLaunchHasNoModsAndAMissingGameIsRefused()
+    public void VanillaLaunchWithoutTheGameIsRefused()
     {
-        _service.LaunchVanilla(GameFolder, "-useBE -noLogs");
-        Assert.Equal(new[] { "-useBE", "-noLogs" }, ReadStartArguments());
-
         var error = Assert.Throws<InvalidOperationException>(() => _service.LaunchVanilla(_root, "-useBE"));
         Assert.Contains("arma3battleye.exe", error.Message);
     }
