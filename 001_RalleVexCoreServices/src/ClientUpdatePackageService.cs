@@ -39,8 +39,9 @@ internal static class ClientUpdatePackageService
     }
 
     /// <summary>
-    /// Downloads every package in parallel, checks its size and SHA-256, then unpacks the packages
-    /// in list order into the target folder, overwriting older files. Throws on any failure.
+    /// Downloads every package in parallel (ClientUpdateService's file download), checks its size
+    /// and SHA-256, then unpacks the packages in list order into the target folder, overwriting
+    /// older files. Throws on any failure.
     /// </summary>
     public static async Task DownloadAndExtractPackagesAsync(
         Func<AsyncFtpClient> clientFactory,
@@ -55,85 +56,28 @@ internal static class ClientUpdatePackageService
         string tempDirectory = Path.Combine(Path.GetTempPath(), $"lp_update_{Guid.NewGuid():N}");
         Directory.CreateDirectory(tempDirectory);
 
-        maxParallel = Math.Clamp(maxParallel, 1, Math.Max(1, packages.Count));
-        long totalBytes = packages.Sum(package => package.Size);
-        long downloadedBytes = 0;
-        int completedFiles = 0;
-        int nextIndex = -1;
-        Queue<(DateTime, long)> speedWindow = new();
-        DownloadProgressTracker speedTracker = new();
-        object lockObj = new();
-        DownloadWorkerSlotState[] workerSlots = Enumerable.Range(0, maxParallel)
-            .Select(index => new DownloadWorkerSlotState(index))
-            .ToArray();
-        using SemaphoreSlim semaphore = new(maxParallel, maxParallel);
-
-        void Report(string message, string? currentFile = null) =>
-            SyncProgressReporter.Report(progress, lockObj, workerSlots, "Download", message, totalBytes,
-                downloadedBytes, speedWindow, maxParallel, semaphore, completedFiles, packages.Count,
-                currentFile, speedTracker);
-
-        string LocalPackagePath(int index) => Path.Combine(tempDirectory, $"{index}.zip");
-
-        async Task WorkerAsync(int workerIndex)
-        {
-            DownloadWorkerSlotState slot = workerSlots[workerIndex];
-            int index;
-            while ((index = Interlocked.Increment(ref nextIndex)) < packages.Count)
-            {
-                ManifestFileEntry package = packages[index];
-                string localPath = LocalPackagePath(index);
-                await semaphore.WaitAsync(cancellationToken);
-                try
-                {
-                    lock (lockObj)
-                        slot.Begin(package.Path, package.Size);
-                    Report($"Lade Update-Paket: {package.Path}", package.Path);
-
-                    await using AsyncFtpClient client = clientFactory();
-                    await client.Connect(cancellationToken);
-                    await client.DownloadFile(
-                        localPath,
-                        $"{remoteRoot}/{PackageFolder}/{package.Path}",
-                        FtpLocalExists.Overwrite,
-                        FtpVerify.None,
-                        new Progress<FtpProgress>(state =>
-                        {
-                            lock (lockObj)
-                                slot.BytesTransferred = state.TransferredBytes;
-                            Report($"Lade Update-Paket: {package.Path}", package.Path);
-                        }),
-                        cancellationToken);
-                    await client.Disconnect(cancellationToken);
-
-                    if (!File.Exists(localPath) || new FileInfo(localPath).Length != package.Size)
-                        throw new InvalidDataException($"Update-Paket unvollstaendig: {package.Path}");
-                    string hash = await HashService.ComputeSha256Async(localPath, cancellationToken);
-                    if (!string.Equals(hash, package.Hash, StringComparison.OrdinalIgnoreCase))
-                        throw new InvalidDataException($"Update-Paket-Signatur stimmt nicht ueberein: {package.Path}");
-
-                    lock (lockObj)
-                    {
-                        downloadedBytes += package.Size;
-                        completedFiles++;
-                        slot.Reset();
-                    }
-
-                    Report($"Download abgeschlossen: {package.Path}", package.Path);
-                }
-                finally
-                {
-                    lock (lockObj)
-                        slot.Reset();
-                    semaphore.Release();
-                }
-            }
-        }
-
         try
         {
-            Report("Update-Pakete werden vorbereitet...");
-            await Task.WhenAll(Enumerable.Range(0, maxParallel).Select(WorkerAsync));
+            await ClientUpdateService.DownloadFilesParallelAsync(
+                clientFactory,
+                packages
+                    .Select(package => new ClientUpdateService.RemoteClientFile($"{remoteRoot}/{PackageFolder}/{package.Path}", package.Path, package.Size))
+                    .ToList(),
+                tempDirectory,
+                Math.Clamp(maxParallel, 1, packages.Count),
+                progress,
+                cancellationToken);
+
+            // Every package is checked before any is unpacked.
+            foreach (ManifestFileEntry package in packages)
+            {
+                string localPath = Path.Combine(tempDirectory, package.Path);
+                if (!File.Exists(localPath) || new FileInfo(localPath).Length != package.Size)
+                    throw new InvalidDataException($"Update-Paket unvollstaendig: {package.Path}");
+                string hash = await HashService.ComputeSha256Async(localPath, cancellationToken);
+                if (!string.Equals(hash, package.Hash, StringComparison.OrdinalIgnoreCase))
+                    throw new InvalidDataException($"Update-Paket-Signatur stimmt nicht ueberein: {package.Path}");
+            }
 
             for (int index = 0; index < packages.Count; index++)
             {
@@ -146,7 +90,7 @@ internal static class ClientUpdatePackageService
                     TotalFiles = packages.Count,
                 });
 
-                using ZipArchive archive = ZipFile.OpenRead(LocalPackagePath(index));
+                using ZipArchive archive = ZipFile.OpenRead(Path.Combine(tempDirectory, packages[index].Path));
                 foreach (ZipArchiveEntry entry in archive.Entries)
                 {
                     cancellationToken.ThrowIfCancellationRequested();

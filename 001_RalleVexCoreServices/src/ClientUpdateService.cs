@@ -103,7 +103,7 @@ public sealed class ClientUpdateService
         if (files.Count == 0)
             throw new InvalidOperationException("Keine Client-Dateien auf dem Update-Server gefunden.");
 
-        await DownloadFilesParallelAsync(credentials, files, targetDirectory, maxParallelDownloads, progress, cancellationToken);
+        await DownloadFilesParallelAsync(() => CreateClient(credentials), files, targetDirectory, maxParallelDownloads, progress, cancellationToken);
     }
 
     private static async Task EnsureBootstrapFilesAsync(
@@ -152,7 +152,7 @@ public sealed class ClientUpdateService
         return client;
     }
 
-    private sealed record RemoteClientFile(string RemotePath, string RelativePath, long Size);
+    internal sealed record RemoteClientFile(string RemotePath, string RelativePath, long Size);
 
     private static async Task<List<RemoteClientFile>> CollectRemoteFilesAsync(
         AsyncFtpClient client,
@@ -192,8 +192,8 @@ public sealed class ClientUpdateService
         return files;
     }
 
-    private static async Task DownloadFilesParallelAsync(
-        ClientVersionCodec.AuthPayload credentials,
+    internal static async Task DownloadFilesParallelAsync(
+        Func<AsyncFtpClient> clientFactory,
         IReadOnlyList<RemoteClientFile> files,
         string targetDirectory,
         int maxParallelDownloads,
@@ -241,7 +241,7 @@ public sealed class ClientUpdateService
             var slot = workerSlots[workerIndex];
             try
             {
-                client = CreateClient(credentials);
+                client = clientFactory();
                 await client.Connect(cancellationToken);
 
                 while (true)
@@ -264,7 +264,7 @@ public sealed class ClientUpdateService
 
                         Report($"Lade herunter: {file.RelativePath}", file.RelativePath);
 
-                        await DownloadFileWithRetryAsync(client, credentials, file, targetDirectory, transferredBytes =>
+                        await DownloadFileWithRetryAsync(client, file, targetDirectory, transferredBytes =>
                         {
                             lock (lockObj)
                                 slot.BytesTransferred = transferredBytes;
@@ -313,7 +313,6 @@ public sealed class ClientUpdateService
 
     private static async Task DownloadFileWithRetryAsync(
         AsyncFtpClient client,
-        ClientVersionCodec.AuthPayload credentials,
         RemoteClientFile file,
         string targetDirectory,
         Action<long>? onBytesTransferred,
@@ -331,7 +330,7 @@ public sealed class ClientUpdateService
             if (attempt > 0)
             {
                 await Task.Delay(TimeSpan.FromMilliseconds(750 * attempt), cancellationToken);
-                await EnsureClientConnectedAsync(client, credentials, cancellationToken);
+                await EnsureClientConnectedAsync(client, cancellationToken);
             }
 
             try
@@ -361,7 +360,6 @@ public sealed class ClientUpdateService
 
     private static async Task EnsureClientConnectedAsync(
         AsyncFtpClient client,
-        ClientVersionCodec.AuthPayload credentials,
         CancellationToken cancellationToken)
     {
         if (client.IsConnected)
