@@ -12,6 +12,12 @@ if (Test-Path $launcherOut) { Remove-Item $launcherOut -Recurse -Force }
 dotnet publish (Join-Path $root '003_RalleVexLauncher/src/RalleVex.Launcher.csproj') -c Release -r win-x64 --self-contained false -o $launcherOut
 if ($LASTEXITCODE -ne 0) { throw 'Launcher publish failed.' }
 
+# The update files are kept at the repository root; a build without them still works.
+foreach ($name in 'lp-update.auth', 'lp-release.dat') {
+    $file = Join-Path $root $name
+    if (Test-Path $file) { Copy-Item $file $launcherOut }
+}
+
 # ZipFile writes '/' separators and puts RalleVex.Launcher.exe at the zip's root.
 New-Item -ItemType Directory -Force (Split-Path $payload) | Out-Null
 if (Test-Path $payload) { Remove-Item $payload -Force }
