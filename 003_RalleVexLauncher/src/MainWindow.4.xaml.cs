@@ -159,9 +159,14 @@ public partial class MainWindow
     private void StopBackgroundWork()
     {
         _armaProcessMonitorTimer.Stop();
-        _liveOnlineRefreshTimer.Stop();
         _steamForceLoginTimer.Stop();
         _steamLoginCts?.Cancel();
+        StopHubRefreshes();
+    }
+
+    private void StopHubRefreshes()
+    {
+        _liveOnlineRefreshTimer.Stop();
         _liveOnlineRefreshCts?.Cancel();
         _announcementsRefreshCts?.Cancel();
         _newsRefreshCts?.Cancel();
@@ -256,11 +261,7 @@ public partial class MainWindow
         var personaName = _steamUser?.PersonaName;
         _steamSessionService.Clear();
         _steamUser = null;
-        _liveOnlineRefreshTimer.Stop();
-        _liveOnlineRefreshCts?.Cancel();
-        _announcementsRefreshCts?.Cancel();
-        _newsRefreshCts?.Cancel();
-        _changelogRefreshCts?.Cancel();
+        StopHubRefreshes();
         _loadedAnnouncements = null;
         _loadedNews = null;
         _loadedChangelogs = null;
