@@ -448,9 +448,10 @@ public static class InstallerEngine
             return;
         }
 
-        // The detached cmd waits 2 seconds for this process to exit, then removes the remaining
-        // folder including the setup executable.
-        Process.Start(new ProcessStartInfo
+        // The detached cmd is started when this process exits (after any message box or window
+        // has closed), waits 2 seconds for it to end, then removes the remaining folder including
+        // the setup executable.
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Process.Start(new ProcessStartInfo
         {
             FileName = "cmd.exe",
             Arguments = $"/c timeout /t 2 /nobreak >nul & rmdir /s /q \"{installDirectory}\"",
