@@ -96,8 +96,8 @@ public partial class MainWindow
         InitializeComponent();
         AppIconHelper.ApplyWindowIcon(this);
         WindowChromeHelper.ApplyModernChrome(this, 52);
-        MinWidth = WindowLayoutHelper.DefaultMinWidth;
-        MinHeight = WindowLayoutHelper.DefaultMinHeight;
+        MinWidth = Math.Min(WindowLayoutHelper.DefaultMinWidth, SystemParameters.WorkArea.Width);
+        MinHeight = Math.Min(WindowLayoutHelper.DefaultMinHeight, SystemParameters.WorkArea.Height);
         _settings = _settingsService.Load();
         WindowLayoutHelper.ApplyLayout(this, _settings);
         ApplyChannelRadioSelection();

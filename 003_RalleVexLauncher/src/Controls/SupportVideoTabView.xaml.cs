@@ -26,7 +26,6 @@ public partial class SupportVideoTabView : UserControl
     private LauncherSupportVideo? _activeVideo;
     private string? _lastUploadedPublicUrl;
     private LauncherSupportVideo? _detailVideo;
-    private DispatcherTimer? _copyHintTimer;
 
     public SupportVideoTabView()
     {
@@ -52,14 +51,15 @@ public partial class SupportVideoTabView : UserControl
         // Switching users clears any playing video first, so no clip from the previous account
         // stays visible.
         StopPlayback(resetStream: true);
+        // The previous account's video details are hidden for any switch, to a user or to none.
+        VideoDetailHost.Visibility = Visibility.Collapsed;
+        VideoDetailPlaceholderTextBlock.Visibility = Visibility.Visible;
 
         if (_steamUser is null)
         {
             VideoListHost.Visibility = Visibility.Collapsed;
             VideoListStatusTextBlock.Visibility = Visibility.Visible;
             VideoListStatusTextBlock.Text = "Melde dich an, um deine Support-Videos zu sehen.";
-            VideoDetailHost.Visibility = Visibility.Collapsed;
-            VideoDetailPlaceholderTextBlock.Visibility = Visibility.Visible;
             StartUploadButton.IsEnabled = false;
             return;
         }
@@ -399,14 +399,15 @@ public partial class SupportVideoTabView : UserControl
 
     private void ResetCopyHintLater(TextBlock hintTextBlock, string defaultHint)
     {
-        _copyHintTimer?.Stop();
-        _copyHintTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
-        _copyHintTimer.Tick += (_, _) =>
+        // Each hint gets its own timer, so a second copy within two seconds cannot stop the reset
+        // of the first hint.
+        var copyHintTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
+        copyHintTimer.Tick += (_, _) =>
         {
             hintTextBlock.Text = defaultHint;
-            _copyHintTimer.Stop();
+            copyHintTimer.Stop();
         };
-        _copyHintTimer.Start();
+        copyHintTimer.Start();
     }
 
     /// <summary>Startet Wiedergabe innerhalb der WebView2.</summary>

@@ -20,11 +20,12 @@ public sealed class DiscordAnnouncementsService
         // is then deserialized again as a list.
         var rawArray = root.GetProperty("announcements").GetRawText();
         // Case-insensitive matching lets camelCase JSON names bind to the PascalCase model
-        // properties. A literal JSON null gives an empty list instead of null.
-        return JsonSerializer.Deserialize<IReadOnlyList<DiscordAnnouncement>>(rawArray, new JsonSerializerOptions
+        // properties. A literal JSON null gives an empty list instead of null. At most maxCount
+        // announcements are passed on.
+        return (JsonSerializer.Deserialize<IReadOnlyList<DiscordAnnouncement>>(rawArray, new JsonSerializerOptions
         {
             PropertyNameCaseInsensitive = true,
-        }) ?? Array.Empty<DiscordAnnouncement>();
+        }) ?? Array.Empty<DiscordAnnouncement>()).Take(maxCount).ToList();
     }
 
     private static IReadOnlyList<DiscordAnnouncement> ParseMessages(string json, string channelId, string guildId)

@@ -16,7 +16,8 @@ namespace RalleVex.Launcher.Services
     public static class DiscordAnnouncementsUiBuilder
     {
         private const int MaxCachedDetails = 24;
-        private static readonly Dictionary<string, FrameworkElement> DetailCache =
+        // Ordered, so the first key is always the oldest entry when the cache is trimmed.
+        private static readonly OrderedDictionary<string, FrameworkElement> DetailCache =
             new(StringComparer.Ordinal);
 
         public static void ClearDetailCache()
@@ -173,6 +174,8 @@ namespace RalleVex.Launcher.Services
             string? message = null)
         {
             detailTarget.Tag = null;
+            // A newer generation keeps a still pending detail render from replacing the placeholder.
+            Interlocked.Increment(ref DetailStates.GetOrCreateValue(detailTarget).Generation);
             detailTarget.Children.Clear();
             detailTarget.Children.Add(BuildInfoMessage(
                 message ?? "Wähle links eine Ankündigung aus, um den Inhalt zu lesen.",
@@ -203,17 +206,25 @@ namespace RalleVex.Launcher.Services
             _ = Task.Run(() => DiscordDetailPreparer.Prepare(announcement))
                 .ContinueWith(task =>
                 {
-                    if (task.IsFaulted || task.IsCanceled)
+                    if (task.IsCanceled)
                     {
                         return;
                     }
 
-                    var prepared = task.Result;
+                    // A failed preparation shows an error instead of leaving the loading message.
+                    var prepared = task.IsFaulted ? null : task.Result;
                     Application.Current.Dispatcher.BeginInvoke(() =>
                     {
                         if (state.Generation != generation ||
                             !string.Equals(state.AnnouncementId, announcementId, StringComparison.Ordinal))
                         {
+                            return;
+                        }
+
+                        if (prepared is null)
+                        {
+                            detailTarget.Children.Clear();
+                            detailTarget.Children.Add(BuildInfoMessage("Inhalt konnte nicht geladen werden.", palette, isError: true));
                             return;
                         }
 

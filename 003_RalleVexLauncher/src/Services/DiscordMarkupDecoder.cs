@@ -45,8 +45,9 @@ public static class DiscordMarkupDecoder
             .Replace("\\r", "\r", StringComparison.Ordinal);
         decoded = TimestampRegex.Replace(decoded, match =>
         {
-            // Digit runs too long for a long fail to parse and are kept as the original markup.
-            if (!long.TryParse(match.Groups["ts"].Value, out var unix))
+            // Digit runs too long for a long, or past the year 9999, are kept as the original
+            // markup.
+            if (!long.TryParse(match.Groups["ts"].Value, out var unix) || unix > DateTimeOffset.MaxValue.ToUnixTimeSeconds())
             {
                 return match.Value;
             }

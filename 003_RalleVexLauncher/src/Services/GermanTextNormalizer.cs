@@ -4,6 +4,12 @@ namespace RalleVex.Launcher.Services;
 
 public static class GermanTextNormalizer
 {
+    static GermanTextNormalizer()
+    {
+        // Code page 1252 needs the code pages provider on .NET; without it GetEncoding throws.
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+    }
+
     /// <summary>
     /// Only trims; null or whitespace gives an empty string.
     /// </summary>
@@ -25,15 +31,18 @@ public static class GermanTextNormalizer
         }
 
         var utf8 = Encoding.UTF8.GetString(bytes);
-        // Falls back to code page 1252 when UTF-8 decoding fails or the result contains typical
-        // double-encoding marks.
+        // Falls back to code page 1252 when UTF-8 decoding fails; valid UTF-8 with typical
+        // double-encoding marks is repaired by undoing the extra code page 1252 step.
         if (!utf8.Contains('\uFFFD') && !LooksLikeMojibake(utf8))
         {
             return utf8;
         }
 
-        // Code page 1252 requires a registered encoding provider on .NET 6; otherwise GetEncoding
-        // throws.
+        if (!utf8.Contains('\uFFFD'))
+        {
+            return Encoding.UTF8.GetString(Encoding.GetEncoding(1252).GetBytes(utf8));
+        }
+
         return Encoding.GetEncoding(1252).GetString(bytes);
     }
 

@@ -132,8 +132,8 @@ public static class OnlineUiBuilder
     }
 
     /// <summary>
-    /// The ring's dash length is onlineCount * 3.6 against a 360 gap. It scales with the raw count
-    /// rather than with percent of MaxServerSlots, and the count is not clamped.
+    /// The ring's dash covers the share of MaxServerSlots, clamped to a full ring. Dash lengths
+    /// count in stroke thicknesses, so the stroke's circumference is divided by the thickness.
     /// </summary>
     private static Grid BuildCapacityRing(int onlineCount, ChannelPalette palette)
     {
@@ -146,6 +146,8 @@ public static class OnlineUiBuilder
         };
 
         const double thickness = 8;
+        var circumference = Math.PI * (size - thickness) / thickness;
+        var filled = Math.Clamp(onlineCount / (double)MaxServerSlots, 0, 1) * circumference;
         var trackCircle = new Ellipse
         {
             Width = size,
@@ -159,7 +161,7 @@ public static class OnlineUiBuilder
             Height = size,
             Stroke = new SolidColorBrush(palette.Accent),
             StrokeThickness = thickness,
-            StrokeDashArray = new DoubleCollection { onlineCount * 3.6, 360 },
+            StrokeDashArray = new DoubleCollection { filled, circumference },
             RenderTransformOrigin = new System.Windows.Point(0.5, 0.5),
             RenderTransform = new RotateTransform(-90)
         };

@@ -57,7 +57,7 @@ public static class PlatformCompatibilityService
     {
         try
         {
-            var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
+            using var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
             if (key is not null)
             {
                 var buildRaw = key.GetValue("CurrentBuildNumber")?.ToString();

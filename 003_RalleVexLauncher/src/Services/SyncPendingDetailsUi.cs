@@ -61,9 +61,9 @@ public static class SyncPendingDetailsUi
         };
 
         var grid = new Grid();
-        // Column 0 is a fixed 4px accent bar, column 1 stretches for the text, column 2 sizes to
-        // the badge.
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(4) });
+        // Column 0 is a fixed 14px column for the 4px accent bar and its 10px right margin,
+        // column 1 stretches for the text, column 2 sizes to the badge.
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(14) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 

@@ -26,14 +26,15 @@ public static class WindowLayoutHelper
     public static void ApplyDefaultLayout(Window window)
     {
         var workArea = SystemParameters.WorkArea;
-        // Example: a 1920-wide work area gives 1574.4, clamped to 1560.
+        // Example: a 1920-wide work area gives 1574.4, clamped to 1560. As with a saved layout, the
+        // lower bound drops to the work area size on small screens.
         window.Width = Math.Clamp(
             workArea.Width * DefaultWidthFactor,
-            DefaultMinWidth,
+            Math.Min(DefaultMinWidth, workArea.Width),
             DefaultMaxWidth);
         window.Height = Math.Clamp(
             workArea.Height * DefaultHeightFactor,
-            DefaultMinHeight,
+            Math.Min(DefaultMinHeight, workArea.Height),
             DefaultMaxHeight);
 
         CenterOnWorkArea(window);

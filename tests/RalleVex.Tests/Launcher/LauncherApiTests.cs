@@ -97,6 +97,10 @@ public sealed class LauncherApiTests(LauncherApiStand stand)
         Assert.Equal(new[] { "Beginn", "Ende" }, detail.Embeds[0].Fields.Select(field => field.Name));
         Assert.Equal("plan.png", detail.Attachments.Single().FileName);
         Assert.Contains(detail.Content.Lines.SelectMany(line => line), segment => segment.Kind == PreparedInlineKind.Strong && segment.Text == "Wartung");
+        // A timestamp past the year 9999 stays as markup; double-encoded umlauts are repaired.
+        Assert.Equal("Ende <t:999999999999>", DiscordMarkupDecoder.Decode("Ende <t:999999999999>"));
+        var doubleEncoded = System.Text.Encoding.UTF8.GetBytes("GrÃ¼ÃŸe");
+        Assert.Equal("Grüße", GermanTextNormalizer.DecodeDatabaseText(doubleEncoded));
 
         var news = await new NewsService().GetLatestNewsAsync();
         Assert.Equal(new[] { "news-7", "news-6" }, news.Select(article => article.Id));
