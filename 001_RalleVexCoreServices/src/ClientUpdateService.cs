@@ -90,7 +90,7 @@ public sealed class ClientUpdateService
                 remoteRoot,
                 manifest,
                 targetDirectory,
-                6,
+                Math.Min(6, maxParallelDownloads),
                 progress,
                 cancellationToken);
             await EnsureBootstrapFilesAsync(credentials, remoteRoot, targetDirectory, cancellationToken);
@@ -266,8 +266,11 @@ public sealed class ClientUpdateService
 
                         await DownloadFileWithRetryAsync(client, file, targetDirectory, transferredBytes =>
                         {
+                            // A late report after the slot was reset or reused for another file is
+                            // dropped.
                             lock (lockObj)
-                                slot.BytesTransferred = transferredBytes;
+                                if (slot.FileName == file.RelativePath)
+                                    slot.BytesTransferred = transferredBytes;
 
                             Report($"Lade herunter: {file.RelativePath}", currentFile: file.RelativePath);
                         }, cancellationToken);

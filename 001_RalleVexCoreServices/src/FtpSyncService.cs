@@ -158,9 +158,14 @@ public sealed class FtpSyncService
                         tempPath,
                         transferredBytes =>
                         {
+                            // A late report after the slot was reset or reused for another file is
+                            // dropped.
                             lock (lockObj)
                             {
-                                slot.BytesTransferred = transferredBytes;
+                                if (slot.FileName == file.RelativePath)
+                                {
+                                    slot.BytesTransferred = transferredBytes;
+                                }
                             }
 
                             ReportProgress("Download", $"Lade herunter: {file.RelativePath}", file.RelativePath);

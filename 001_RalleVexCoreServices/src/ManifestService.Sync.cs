@@ -63,9 +63,11 @@ public sealed partial class ManifestService
                 var upToDate = await IsLocalEntryUpToDateAsync(entry, localModRoot, ct);
                 ManifestFileEntry? progressEntry = null;
                 string? progressName = null;
+                (int Checked, int UpToDate, int Pending) progressCounts = default;
 
                 // The lists and counters are shared across parallel checks, so all changes happen
-                // under one lock. The progress report is sent outside the lock.
+                // under one lock. The progress report is sent outside the lock, with the counts
+                // taken inside it.
                 lock (stateLock)
                 {
                     checkedEntries++;
@@ -103,6 +105,7 @@ public sealed partial class ManifestService
                     {
                         progressEntry = entry;
                         progressName = displayName;
+                        progressCounts = (checkedEntries, upToDateCount, pendingFiles.Count);
                     }
                 }
 
@@ -114,9 +117,9 @@ public sealed partial class ManifestService
                         Message = progressEntry.IsPboZipEntry ? "PBO-Signatur wird gegen Manifest geprueft..." : "Datei-Signatur wird gegen Manifest geprueft...",
                         CurrentFile = progressName,
                         TotalEntries = entries.Count,
-                        CheckedEntries = checkedEntries,
-                        UpToDateCount = upToDateCount,
-                        PendingCount = pendingFiles.Count,
+                        CheckedEntries = progressCounts.Checked,
+                        UpToDateCount = progressCounts.UpToDate,
+                        PendingCount = progressCounts.Pending,
                     });
                 }
             });
