@@ -266,11 +266,8 @@ public sealed class ClientUpdateService
 
                         await DownloadFileWithRetryAsync(client, file, targetDirectory, transferredBytes =>
                         {
-                            // A late report after the slot was reset or reused for another file is
-                            // dropped.
                             lock (lockObj)
-                                if (slot.FileName == file.RelativePath)
-                                    slot.BytesTransferred = transferredBytes;
+                                slot.SetTransferred(file.RelativePath, transferredBytes);
 
                             Report($"Lade herunter: {file.RelativePath}", currentFile: file.RelativePath);
                         }, cancellationToken);

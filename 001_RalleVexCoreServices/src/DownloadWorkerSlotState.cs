@@ -27,4 +27,15 @@ internal sealed class DownloadWorkerSlotState(int workerIndex)
         BytesTransferred = 0;
         TotalBytes = totalBytes;
     }
+
+    /// <summary>
+    /// A late report after the slot was reset or reused for another file is dropped.
+    /// </summary>
+    public void SetTransferred(string fileName, long bytesTransferred)
+    {
+        if (FileName == fileName)
+        {
+            BytesTransferred = bytesTransferred;
+        }
+    }
 }

@@ -158,14 +158,9 @@ public sealed class FtpSyncService
                         tempPath,
                         transferredBytes =>
                         {
-                            // A late report after the slot was reset or reused for another file is
-                            // dropped.
                             lock (lockObj)
                             {
-                                if (slot.FileName == file.RelativePath)
-                                {
-                                    slot.BytesTransferred = transferredBytes;
-                                }
+                                slot.SetTransferred(file.RelativePath, transferredBytes);
                             }
 
                             ReportProgress("Download", $"Lade herunter: {file.RelativePath}", file.RelativePath);

@@ -31,14 +31,15 @@ public static class GermanTextNormalizer
         }
 
         var utf8 = Encoding.UTF8.GetString(bytes);
+        var isInvalidUtf8 = utf8.Contains('\uFFFD');
         // Falls back to code page 1252 when UTF-8 decoding fails; valid UTF-8 with typical
         // double-encoding marks is repaired by undoing the extra code page 1252 step.
-        if (!utf8.Contains('\uFFFD') && !LooksLikeMojibake(utf8))
+        if (!isInvalidUtf8 && !LooksLikeMojibake(utf8))
         {
             return utf8;
         }
 
-        if (!utf8.Contains('\uFFFD'))
+        if (!isInvalidUtf8)
         {
             return Encoding.UTF8.GetString(Encoding.GetEncoding(1252).GetBytes(utf8));
         }
