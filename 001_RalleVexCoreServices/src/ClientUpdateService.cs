@@ -9,14 +9,14 @@ namespace RalleVex.Core.Services;
 public sealed class ClientUpdateService
 {
     private readonly ClientVersionStore _versionStore;
-    private readonly string _versionDirectory;
+    private readonly string _installDirectory;
 
     public ClientUpdateService(string? installDirectory = null)
     {
-        _versionDirectory = string.IsNullOrWhiteSpace(installDirectory)
+        _installDirectory = string.IsNullOrWhiteSpace(installDirectory)
             ? AppContext.BaseDirectory
             : installDirectory;
-        _versionStore = new ClientVersionStore(_versionDirectory);
+        _versionStore = new ClientVersionStore(_installDirectory);
     }
 
     public int LocalVersionHundredths => _versionStore.GetLocalVersionHundredths();
@@ -133,7 +133,7 @@ public sealed class ClientUpdateService
 
     private ClientVersionCodec.AuthPayload? LoadCredentials()
     {
-        var authPath = Path.Combine(_versionDirectory, "lp-update.auth");
+        var authPath = Path.Combine(_installDirectory, "lp-update.auth");
         if (!File.Exists(authPath))
             return null;
 
@@ -144,11 +144,6 @@ public sealed class ClientUpdateService
     {
         var client = new AsyncFtpClient(credentials.Host, credentials.User, credentials.Password, 0);
         FtpClientFactory.ApplyCommonConfig(client.Config);
-        client.Config.RetryAttempts = 5;
-        client.Config.ConnectTimeout = 90000;
-        client.Config.ReadTimeout = 180000;
-        client.Config.DataConnectionConnectTimeout = 90000;
-        client.Config.DataConnectionReadTimeout = 180000;
         return client;
     }
 
@@ -202,7 +197,6 @@ public sealed class ClientUpdateService
     {
         var queue = new Queue<RemoteClientFile>(files);
         var lockObj = new object();
-        var completed = 0;
         var completedFiles = 0;
         long downloadedBytes = 0;
         var totalBytes = files.Sum(file => file.Size);
@@ -274,7 +268,6 @@ public sealed class ClientUpdateService
 
                         lock (lockObj)
                         {
-                            completed++;
                             completedFiles++;
                             downloadedBytes += file.Size;
                             speedWindow.Enqueue((DateTime.UtcNow, file.Size));
@@ -305,8 +298,8 @@ public sealed class ClientUpdateService
             .ToArray();
         await Task.WhenAll(workers);
 
-        if (completed != files.Count)
-            throw new InvalidOperationException($"Download unvollstaendig: {completed}/{files.Count} Dateien.");
+        if (completedFiles != files.Count)
+            throw new InvalidOperationException($"Download unvollstaendig: {completedFiles}/{files.Count} Dateien.");
 
         Report("Downloads abgeschlossen.");
     }

@@ -129,8 +129,7 @@ public static class ClientVersionCodec
             throw new FormatException($"Ungueltige Versionsnummer: {versionText}");
         }
 
-        int result = (int)Math.Round(invariant * 100m, MidpointRounding.AwayFromZero);
-        return result;
+        return (int)Math.Round(invariant * 100m, MidpointRounding.AwayFromZero);
     }
 
     private static byte[] DeriveKeyMaterial()

@@ -542,11 +542,10 @@ public sealed partial class ManifestService
         }
 
         var orphans = new List<string>();
-        var root = localModRoot;
-        if (!Directory.Exists(root))
+        if (!Directory.Exists(localModRoot))
             return orphans;
 
-        foreach (var filePath in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))
+        foreach (var filePath in Directory.EnumerateFiles(localModRoot, "*", SearchOption.AllDirectories))
         {
             cancellationToken.ThrowIfCancellationRequested();
             var fileName = Path.GetFileName(filePath);
@@ -557,7 +556,7 @@ public sealed partial class ManifestService
             if (fileName.EndsWith(".pbo.zip", StringComparison.OrdinalIgnoreCase))
                 continue;
 
-            var relative = ToRelativePath(root, filePath);
+            var relative = ToRelativePath(localModRoot, filePath);
             if (!expectedRelativePaths.Contains(relative))
                 orphans.Add(relative);
         }
@@ -567,11 +566,11 @@ public sealed partial class ManifestService
 
     private static void RemoveOrphanPboZipFiles(string modRootPath, IReadOnlySet<string> validRelativeZipPaths)
     {
-        foreach (var zipFilePath in System.IO.Directory.EnumerateFiles(modRootPath, "*.pbo.zip", System.IO.SearchOption.AllDirectories))
+        foreach (var zipFilePath in Directory.EnumerateFiles(modRootPath, "*.pbo.zip", SearchOption.AllDirectories))
         {
             var relativeZipPath = ToRelativePath(modRootPath, zipFilePath);
             if (!validRelativeZipPaths.Contains(relativeZipPath))
-                System.IO.File.Delete(zipFilePath);
+                File.Delete(zipFilePath);
         }
     }
 }

@@ -130,7 +130,7 @@ public sealed partial class ManifestService
             var pendingItems = pboQueue.ToArray();
             pboQueue.Clear();
             var skippedFromManifest = 0;
-            var scannedPbOs = 0;
+            var scannedPbos = 0;
 
             await Parallel.ForEachAsync(
                 pendingItems,
@@ -165,7 +165,7 @@ public sealed partial class ManifestService
                             pboQueue.Enqueue(item);
                     }
 
-                    var scanned = Interlocked.Increment(ref scannedPbOs);
+                    var scanned = Interlocked.Increment(ref scannedPbos);
                     // Reports on the first item, on every 5th item and on the last one, to avoid
                     // flooding the progress sink. For example, with 12 items it reports after
                     // items 1, 5, 10 and 12.
@@ -810,10 +810,7 @@ public sealed partial class ManifestService
             return false;
         }
 
-        string extractHash;
-        if (!string.IsNullOrWhiteSpace(previousZipEntry.ExtractHash))
-            extractHash = previousZipEntry.ExtractHash;
-        else
+        if (string.IsNullOrWhiteSpace(previousZipEntry.ExtractHash))
             return false;
 
         pboEntries[index] = new ManifestFileEntry
@@ -822,7 +819,7 @@ public sealed partial class ManifestService
             Hash = previousZipEntry.Hash,
             Size = previousZipEntry.Size,
             ExtractTo = relativePboPath,
-            ExtractHash = extractHash,
+            ExtractHash = previousZipEntry.ExtractHash,
         };
 
         lock (pboZipPaths)
@@ -934,7 +931,7 @@ public sealed partial class ManifestService
             MemoryLoadPercent = SystemMemoryMonitor.GetSystemMemoryLoadPercent(),
             MemoryUsedGigabytes = SystemMemoryMonitor.GetProcessWorkingSetGigabytes(),
             MemoryTotalGigabytes = SystemMemoryMonitor.GetSystemUsedPhysicalGigabytes(),
-            MemoryLimitGigabytes = SystemMemoryMonitor.GetTotalPhysicalBytes() / (1024.0 * 1024.0 * 1024.0),
+            MemoryLimitGigabytes = SystemMemoryMonitor.GetTotalPhysicalBytes() / SystemMemoryMonitor.BytesPerGigabyte,
         });
     }
 }

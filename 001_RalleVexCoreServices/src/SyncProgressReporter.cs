@@ -29,7 +29,7 @@ internal static class SyncProgressReporter
         string message,
         long totalBytes,
         long downloadedBytes,
-        Queue<(DateTime, long)> speedWindow,
+        Queue<(DateTime Time, long Bytes)> speedWindow,
         int maxParallelDownloads,
         SemaphoreSlim semaphore,
         int completedFiles,
@@ -72,7 +72,7 @@ internal static class SyncProgressReporter
             long transferred = downloadedBytes + slots.Where(slot => slot.IsActive).Sum(slot => slot.BytesTransferred);
             double speed = speedTracker.SampleSpeed(transferred);
             if (speed <= 0)
-                speed = speedWindow.Sum(sample => sample.Item2) / 3.0;
+                speed = speedWindow.Sum(sample => sample.Bytes) / 3.0;
 
             report = new SyncProgressReport
             {

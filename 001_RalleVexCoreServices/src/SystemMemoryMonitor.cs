@@ -12,7 +12,7 @@ internal static class SystemMemoryMonitor
     private static readonly TimeSpan PollInterval = TimeSpan.FromSeconds(2);
     // A build never waits longer than this for memory; it then goes on under load.
     private static readonly TimeSpan MaxHeadroomWait = TimeSpan.FromMinutes(2);
-    private const double BytesPerGigabyte = 1024.0 * 1024.0 * 1024.0;
+    internal const double BytesPerGigabyte = 1024.0 * 1024.0 * 1024.0;
 
     /// <summary>Full worker count below 70 % load, then fewer as the load rises; never below 1.</summary>
     public static int GetRecommendedWorkerCount(int maxWorkers)
