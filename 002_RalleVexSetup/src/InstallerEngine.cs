@@ -388,8 +388,8 @@ public static class InstallerEngine
         var setupExe = Path.GetFullPath(GetSetupExecutablePath());
         // A trailing separator is appended so that a sibling such as "Hub2" does not match the
         // prefix "Hub".
-        var installedSetupPath = Path.GetFullPath(installDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-        var setupInInstallDir = setupExe.StartsWith(installedSetupPath, StringComparison.OrdinalIgnoreCase);
+        var installDirectoryPrefix = Path.GetFullPath(installDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        var setupInInstallDir = setupExe.StartsWith(installDirectoryPrefix, StringComparison.OrdinalIgnoreCase);
 
         // Only when setup runs from outside the folder can it be deleted in one call; otherwise
         // its own locked executable would make the recursive delete fail.
