@@ -45,7 +45,7 @@ public partial class MainWindow : Window
     /// Alpha 235 of 255 (about 92% opaque) lets the overlay mostly hide the content underneath
     /// while still showing a trace of it.
     /// </summary>
-    private static System.Windows.Media.Color GetArmaLockOverlayColor(ChannelPalette palette) =>
+    private static System.Windows.Media.Color GetLauncherLockOverlayColor(ChannelPalette palette) =>
         System.Windows.Media.Color.FromArgb(235, palette.SurfaceDark.R, palette.SurfaceDark.G, palette.SurfaceDark.B);
 
     /// <summary>
@@ -130,7 +130,7 @@ public partial class MainWindow : Window
 
         ClientUpdateTitleTextBlock.Foreground = accentBrush;
         ClientUpdateRemoteVersionTextBlock.Foreground = accentLightBrush;
-        ClientUpdateOverlay.Background = new SolidColorBrush(GetArmaLockOverlayColor(p));
+        ClientUpdateOverlay.Background = new SolidColorBrush(GetLauncherLockOverlayColor(p));
         ClientUpdateOverlay.BorderBrush = new SolidColorBrush(
             System.Windows.Media.Color.FromArgb(120, p.Accent.R, p.Accent.G, p.Accent.B));
 
@@ -148,11 +148,11 @@ public partial class MainWindow : Window
         UcpGateContinueAnywayButton.Background = surfaceElevatedBrush;
         UcpGateContinueAnywayButton.BorderBrush = borderBrush;
         UcpGateContinueAnywayButton.Foreground = textSecondaryBrush;
-        UcpGateOverlay.Background = new SolidColorBrush(GetArmaLockOverlayColor(p));
+        UcpGateOverlay.Background = new SolidColorBrush(GetLauncherLockOverlayColor(p));
         UcpGateOverlay.BorderBrush = new SolidColorBrush(
             System.Windows.Media.Color.FromArgb(100, p.Accent.R, p.Accent.G, p.Accent.B));
 
-        EulaGateOverlay.Background = new SolidColorBrush(GetArmaLockOverlayColor(p));
+        EulaGateOverlay.Background = new SolidColorBrush(GetLauncherLockOverlayColor(p));
         EulaGateOverlay.BorderBrush = new SolidColorBrush(
             System.Windows.Media.Color.FromArgb(100, p.Accent.R, p.Accent.G, p.Accent.B));
         EulaGateCard.Background = surfaceElevatedBrush;

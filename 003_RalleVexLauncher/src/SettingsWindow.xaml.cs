@@ -93,14 +93,14 @@ public partial class SettingsWindow : Window
 
         // ApplyChannelTheme builds these links again with the theme brushes. Clearing the Inlines
         // first keeps a second build from doubling the text.
-        BuildEulaTermsLink();
+        BuildLegalLinks();
     }
 
-    private void BuildEulaTermsLink()
+    private void BuildLegalLinks()
     {
         var palette = LauncherTheme.GetPalette(_settings.GetLauncherChannel());
         var secondary = new SolidColorBrush(palette.TextSecondary);
-        var link = new SolidColorBrush(palette.AccentLight);
+        var linkBrush = new SolidColorBrush(palette.AccentLight);
 
         EulaTermsLinkTextBlock.Inlines.Clear();
         EulaTermsLinkTextBlock.Inlines.Add(new Run("Nutzungsbedingungen: ") { Foreground = secondary });
@@ -108,7 +108,7 @@ public partial class SettingsWindow : Window
             "Version 1.2",
             "Nutzungsbedingungen Version 1.2",
             "terms-1.2.html",
-            link));
+            linkBrush));
 
         EulaPrivacyLinkTextBlock.Inlines.Clear();
         EulaPrivacyLinkTextBlock.Inlines.Add(new Run("Datenschutzerklärung: ") { Foreground = secondary });
@@ -116,17 +116,17 @@ public partial class SettingsWindow : Window
             "Version 1.1",
             "Datenschutzerklärung Version 1.1",
             "privacy-1.1.html",
-            link));
+            linkBrush));
 
         EulaArchiveHintTextBlock.Inlines.Clear();
         EulaArchiveHintTextBlock.Inlines.Add(new Run("Ältere Versionen der Nutzungsbedingungen befinden sich im Archiv auf der Website: ")
         {
             Foreground = secondary
         });
-        var archiveRun = new Run(LauncherInfoArchiveUrl) { Foreground = link };
+        var archiveRun = new Run(LauncherInfoArchiveUrl) { Foreground = linkBrush };
         var hyperlink = new Hyperlink(archiveRun)
         {
-            Foreground = link,
+            Foreground = linkBrush,
             TextDecorations = TextDecorations.Underline,
             NavigateUri = new Uri(LauncherInfoArchiveUrl)
         };
@@ -210,7 +210,7 @@ public partial class SettingsWindow : Window
         EulaArchiveHintTextBlock.Foreground = textSecondaryBrush;
         // This rebuild runs after the theme resources are applied, so the link colours match the
         // active channel's palette.
-        BuildEulaTermsLink();
+        BuildLegalLinks();
     }
 
     private void SettingsTabRadio_Checked(object sender, RoutedEventArgs e)
@@ -237,11 +237,11 @@ public partial class SettingsWindow : Window
     {
         var preview = BuildPreviewSettings();
         // Every channel except Vanilla gets mod parameters in the launch line.
-        var contentMod = _settings.GetLauncherChannel() != LauncherChannel.Vanilla;
-        LoadedModsPreviewTextBlock.Text = contentMod
+        var includeModParameter = _settings.GetLauncherChannel() != LauncherChannel.Vanilla;
+        LoadedModsPreviewTextBlock.Text = includeModParameter
             ? LaunchParametersBuilder.BuildLoadedModsPreview(preview.IncludeOptionalMod)
             : "Vanilla: keine Mod-Parameter";
-        LaunchPreviewTextBlock.Text = LaunchParametersBuilder.BuildFullPreview(preview, contentMod);
+        LaunchPreviewTextBlock.Text = LaunchParametersBuilder.BuildFullPreview(preview, includeModParameter);
     }
 
     /// <summary>
@@ -250,7 +250,7 @@ public partial class SettingsWindow : Window
     /// </summary>
     private LauncherSettings BuildPreviewSettings()
     {
-        var settings = new LauncherSettings
+        return new LauncherSettings
         {
             ModsDirectory = ModsDirectoryTextBox.Text.Trim(),
             IncludeOptionalMod = IncludeOptionalModCheckBox.IsChecked == true,
@@ -262,7 +262,6 @@ public partial class SettingsWindow : Window
             UseHighPriority = HighPriorityCheckBox.IsChecked == true,
             UseShowScriptErrors = ShowScriptErrorsCheckBox.IsChecked == true
         };
-        return settings;
     }
 
     private void BrowseArmaExe_Click(object sender, RoutedEventArgs e)

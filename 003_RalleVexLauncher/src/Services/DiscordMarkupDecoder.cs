@@ -54,8 +54,8 @@ public static class DiscordMarkupDecoder
 
             // Shown in the local time zone of this machine; any style suffix such as ":R" is
             // ignored.
-            var dto = DateTimeOffset.FromUnixTimeSeconds(unix).LocalDateTime;
-            return dto.ToString("dd.MM.yyyy HH:mm");
+            var localTime = DateTimeOffset.FromUnixTimeSeconds(unix).LocalDateTime;
+            return localTime.ToString("dd.MM.yyyy HH:mm");
         });
 
         // IDs cannot be resolved here, so mentions become fixed German placeholders.

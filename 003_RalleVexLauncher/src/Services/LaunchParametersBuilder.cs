@@ -82,10 +82,10 @@ public static class LaunchParametersBuilder
 
     public static string BuildFullPreview(LauncherSettings settings, bool includeModParameter = true)
     {
-        var params_ = BuildParameterString(settings);
+        var parameters = BuildParameterString(settings);
         if (!includeModParameter)
         {
-            return params_;
+            return parameters;
         }
 
         // The placeholder is for display only; the preview still shows the -mod shape when no
@@ -95,7 +95,7 @@ public static class LaunchParametersBuilder
             : settings.ModsDirectory.Trim();
 
         var modArg = BuildModArgument(modsDir, settings.IncludeOptionalMod);
-        return (modArg + " " + params_).Trim();
+        return (modArg + " " + parameters).Trim();
     }
 
     public static string BuildLoadedModsPreview(bool includeOptionalMod)

@@ -162,7 +162,7 @@ public sealed class ModSyncOrchestrator
             {
                 // Throws if a manifest has no matching TasksByMod entry; analysis always adds both
                 // together.
-                var tasks = analysis.TasksByMod.First(entry => entry.ModFolder == modFolder).LocalModRoot;
+                var localModRoot = analysis.TasksByMod.First(entry => entry.ModFolder == modFolder).LocalModRoot;
                 progress?.Report(new SyncProgressReport
                 {
                     Phase = "Validate",
@@ -171,7 +171,7 @@ public sealed class ModSyncOrchestrator
                 });
                 var validation = await _manifestService.ValidateLocalModAsync(
                     remoteManifest,
-                    tasks,
+                    localModRoot,
                     progress,
                     cancellationToken,
                     Math.Clamp(settings.MaxParallelChecks, 1, 10));

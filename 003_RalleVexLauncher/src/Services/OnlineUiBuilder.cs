@@ -50,11 +50,11 @@ public static class OnlineUiBuilder
         }
 
         // WrapPanel flows the fixed-width tiles into as many rows as the available width needs.
-        var grid = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
+        var tilePanel = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
         foreach (var player in players)
-            grid.Children.Add(BuildPlayerTile(player, palette));
+            tilePanel.Children.Add(BuildPlayerTile(player, palette));
 
-        contentTarget.Children.Add(grid);
+        contentTarget.Children.Add(tilePanel);
     }
 
     private static Border BuildCapacityHeader(int onlineCount, ChannelPalette palette)

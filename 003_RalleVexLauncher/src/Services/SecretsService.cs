@@ -22,7 +22,7 @@ public sealed class AppSecrets
     /// <summary>
     /// Creates a new API client on every read just to check its configuration.
     /// </summary>
-    public bool HasDatabaseConfiguration => new LauncherApiClient().IsConfigured;
+    public bool HasApiConfiguration => new LauncherApiClient().IsConfigured;
 
     public string SupportVideoPublicBaseUrl { get; set; } = string.Empty;
 }

@@ -54,10 +54,10 @@ public static class WindowChromeHelper
                 return;
             }
 
-            var round = DwmCornerDoNotRound;
+            var cornerPreference = DwmCornerDoNotRound;
             // Return codes are ignored; on systems without these attributes the calls just have no
             // effect.
-            DwmSetWindowAttribute(hwnd, DwmwaWindowCornerPreference, ref round, sizeof(int));
+            DwmSetWindowAttribute(hwnd, DwmwaWindowCornerPreference, ref cornerPreference, sizeof(int));
 
             var darkMode = 1;
             DwmSetWindowAttribute(hwnd, DwmwaUseImmersiveDarkMode, ref darkMode, sizeof(int));
