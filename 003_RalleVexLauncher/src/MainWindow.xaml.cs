@@ -216,7 +216,7 @@ public partial class MainWindow : Window
             var resolved = _arma3Service.DetectArma3ExePath()
                 ?? _arma3Service.NormalizeLaunchExePath(_settings.Arma3ExePath);
 
-            Dispatcher.BeginInvoke(new Action(() =>
+            Dispatcher.BeginInvoke(() =>
             {
                 if (!string.IsNullOrWhiteSpace(resolved))
                 {
@@ -233,7 +233,7 @@ public partial class MainWindow : Window
 
                 // Runs even when nothing resolved, so the missing-path warning is shown.
                 UpdateArmaPathUi();
-            }), DispatcherPriority.Background);
+            }, DispatcherPriority.Background);
         });
     }
 

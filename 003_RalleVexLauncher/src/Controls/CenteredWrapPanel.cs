@@ -86,8 +86,7 @@ public sealed class CenteredWrapPanel : Panel
         // Under a finite constraint the panel claims the full width so rows can be centered within
         // it.
         var totalWidth = double.IsInfinity(availableWidth) ? maxLineWidth : availableWidth;
-        var totalOutHeight = totalHeight + lineHeight;
-        return new Size(totalWidth, totalOutHeight);
+        return new Size(totalWidth, totalHeight + lineHeight);
     }
 
     protected override Size ArrangeOverride(Size finalSize)

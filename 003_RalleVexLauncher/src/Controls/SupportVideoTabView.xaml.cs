@@ -417,7 +417,6 @@ public partial class SupportVideoTabView : UserControl
         // progress if one is somehow still running.
         _operationCts?.Cancel();
         _operationCts = new CancellationTokenSource();
-        var cancellationToken = _operationCts.Token;
 
         try
         {
@@ -473,8 +472,7 @@ public partial class SupportVideoTabView : UserControl
 
     private Task LoadVideoHtmlAsync(string sourceUrl)
     {
-        var html = BuildVideoHtml(sourceUrl);
-        PreviewWebView.NavigateToString(html);
+        PreviewWebView.NavigateToString(BuildVideoHtml(sourceUrl));
         return Task.CompletedTask;
     }
 

@@ -60,7 +60,7 @@ public static class RemoteImageCache
         Stretch stretch = Stretch.Uniform)
     {
         var image = CreateImage(imageUrl, stretch, maxHeight);
-        var border = new Border
+        return new Border
         {
             Margin = new Thickness(0, 8, 0, 0),
             CornerRadius = new CornerRadius(10),
@@ -69,7 +69,6 @@ public static class RemoteImageCache
             BorderThickness = new Thickness(1),
             Child = image
         };
-        return border;
     }
 
     public static Task<BitmapSource?> GetOrLoadAsync(string imageUrl)

@@ -129,12 +129,10 @@ public sealed class SteamAuthService
             var json = await _api.GetSteamSummariesAsync(steamIds64, cancellationToken);
 
             var summariesJson = json.GetProperty("summaries").GetRawText();
-            var entries = JsonSerializer.Deserialize<IReadOnlyList<SteamPlayerSummaryEntry>>(summariesJson, new JsonSerializerOptions
+            return JsonSerializer.Deserialize<IReadOnlyList<SteamPlayerSummaryEntry>>(summariesJson, new JsonSerializerOptions
             {
                 PropertyNameCaseInsensitive = true
             }) ?? Array.Empty<SteamPlayerSummaryEntry>();
-
-            return entries;
         }
         catch
         {
