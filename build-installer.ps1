@@ -4,8 +4,8 @@
 $ErrorActionPreference = 'Stop'
 $root = $PSScriptRoot
 $launcherOut = Join-Path $root '003_RalleVexLauncher/src/bin/publish'
-$setupOut = Join-Path $root '002_RalleVexSetup/src/bin/publish'
-$payload = Join-Path $root '002_RalleVexSetup/src/Assets/client-payload.zip'
+$setupOut = Join-Path $root 'RalleVex.Setup/bin/publish'
+$payload = Join-Path $root 'RalleVex.Setup/Assets/client-payload.zip'
 
 # A fresh folder keeps files of an older publish out of the payload.
 if (Test-Path $launcherOut) { Remove-Item $launcherOut -Recurse -Force }
@@ -24,6 +24,6 @@ if (Test-Path $payload) { Remove-Item $payload -Force }
 Add-Type -AssemblyName System.IO.Compression.FileSystem
 [System.IO.Compression.ZipFile]::CreateFromDirectory($launcherOut, $payload)
 
-dotnet publish (Join-Path $root '002_RalleVexSetup/src/RalleVex.Setup.csproj') -c Release -r win-x64 --self-contained false -p:PublishSingleFile=true -o $setupOut
+dotnet publish (Join-Path $root 'RalleVex.Setup/RalleVex.Setup.csproj') -c Release -r win-x64 --self-contained false -p:PublishSingleFile=true -o $setupOut
 if ($LASTEXITCODE -ne 0) { throw 'Setup publish failed.' }
 Write-Host "Installer: $(Join-Path $setupOut 'RalleVex.Setup.exe')"
