@@ -3,13 +3,13 @@
 # Both are framework-dependent: the PC needs the .NET 10 Desktop Runtime, as the launcher does.
 $ErrorActionPreference = 'Stop'
 $root = $PSScriptRoot
-$launcherOut = Join-Path $root '003_RalleVexLauncher/src/bin/publish'
+$launcherOut = Join-Path $root 'RalleVex.Launcher/bin/publish'
 $setupOut = Join-Path $root 'RalleVex.Setup/bin/publish'
 $payload = Join-Path $root 'RalleVex.Setup/Assets/client-payload.zip'
 
 # A fresh folder keeps files of an older publish out of the payload.
 if (Test-Path $launcherOut) { Remove-Item $launcherOut -Recurse -Force }
-dotnet publish (Join-Path $root '003_RalleVexLauncher/src/RalleVex.Launcher.csproj') -c Release -r win-x64 --self-contained false -o $launcherOut
+dotnet publish (Join-Path $root 'RalleVex.Launcher/RalleVex.Launcher.csproj') -c Release -r win-x64 --self-contained false -o $launcherOut
 if ($LASTEXITCODE -ne 0) { throw 'Launcher publish failed.' }
 
 # The update files are kept at the repository root; a build without them still works.
